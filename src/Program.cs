@@ -36,8 +36,7 @@ namespace BinToPbp
 				PrintLn(ConsoleColor.Yellow, "Usage: BinToPdb.exe <source folder> <destination folder>");
 				PrintLn(ConsoleColor.White, "       <source folder> Root folder of *.bin files");
 				PrintLn(ConsoleColor.White, "       <destination folder> Folder where to write *.pbp files");
-				// Exits with code 0 even when arguments are missing.
-				Environment.Exit(0);
+				Environment.Exit(1);
 			}
 
 			/// <summary>
@@ -55,6 +54,7 @@ namespace BinToPbp
 					.AsParallel()
 					.Where(file => file.Extension.Length > 0 && validExtentions.Contains(file.Extension.ToLowerInvariant()))
 					.Select(file => file.FullName)
+					.OrderBy(file => file, StringComparer.Ordinal)
 					.ToList();
 			}
 
@@ -83,8 +83,6 @@ namespace BinToPbp
 
 				// Scan source folder
 				PrintLn(ConsoleColor.Green, "Scanning source files...");
-				// Source files are not sorted here: the parallel query gives no order, so disc
-				// grouping must not rely on the list being sorted.
 				var sources = GetSortedSourceFiles(source);
 				PrintLn(ConsoleColor.White, "  {0} file(s) found", sources.Count);
 
@@ -101,7 +99,7 @@ namespace BinToPbp
 					// Find this file's matching CD sources
 					var discs = new List<string>() { binFile };
 					string outputFileName = binFile;
-					string gameTitle = binFile;
+					string gameTitle = Path.ChangeExtension(binFile, null);
 
 					int cdSuffixIndex = -1;
 					Regex cdSuffixRegEx = null;
@@ -156,8 +154,7 @@ namespace BinToPbp
 					PrintLn(ConsoleColor.Green, "\r\n{0} file remaining!", sources.Count);
 				}
 				stopwatch.Stop();
-				// The format shows minutes and seconds only, so a run of an hour or more wraps.
-				PrintLn(ConsoleColor.Green, $"\r\nCompleted in {stopwatch.Elapsed.ToString(@"mm\:ss")} seconds!");
+				PrintLn(ConsoleColor.Green, $"\r\nCompleted in {stopwatch.Elapsed.ToString(@"hh\:mm\:ss")} seconds!");
 			}
 
 			void IReporting.Log(ConsoleColor color, string text, params object[] args)

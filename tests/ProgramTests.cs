@@ -66,12 +66,19 @@ namespace BinToPbp.Tests
 			Assert.Equal(0, Run(source, destination));
 
 			Assert.Equal(new[] { "Game (2 CD).pbp", "Solo.pbp" }, Directory.GetFiles(destination).Select(Path.GetFileName).Order());
+			Assert.Equal("Solo", Title(File.ReadAllBytes(Path.Combine(destination, "Solo.pbp"))));
 			var pbp = File.ReadAllBytes(Path.Combine(destination, "Game (2 CD).pbp"));
 			Assert.Equal("Game", Title(pbp));
 			var psar = BitConverter.ToInt32(pbp, 0x24);
 			Assert.Equal("PSTITLEIMG000000", Encoding.ASCII.GetString(pbp, psar, 16));
 			Assert.Equal(new byte[0x9300], Block(pbp, psar + BitConverter.ToInt32(pbp, psar + 0x200), 1));
 			Assert.Equal(disc2.Concat(new byte[0x9300 - disc2.Length]), Block(pbp, psar + BitConverter.ToInt32(pbp, psar + 0x204), 0));
+		}
+
+		[Fact]
+		public void MissingArgumentsExitWithError()
+		{
+			Assert.NotEqual(0, Run());
 		}
 	}
 }
