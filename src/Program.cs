@@ -86,7 +86,7 @@ namespace BinToPbp
 				var sources = GetSortedSourceFiles(source);
 				PrintLn(ConsoleColor.White, "  {0} file(s) found", sources.Count);
 
-				var PbpManager = new PbpManager();
+				var pbpManager = new PbpManager();
 
 				var stopwatch = new Stopwatch();
 				stopwatch.Start();
@@ -103,13 +103,13 @@ namespace BinToPbp
 
 					int cdSuffixIndex = -1;
 					Regex cdSuffixRegEx = null;
-					foreach (var CDSuffix in _CDSuffixes)
+					foreach (var cdSuffix in _CDSuffixes)
 					{
-						var match = CDSuffix.Match(binFile);
+						var match = cdSuffix.Match(binFile);
 						if( match.Success )
 						{
 							cdSuffixIndex = match.Groups[2].Index;
-							cdSuffixRegEx = CDSuffix;
+							cdSuffixRegEx = cdSuffix;
 							break;
 						}
 					}
@@ -149,7 +149,7 @@ namespace BinToPbp
 						DestinationFile = Path.ChangeExtension(Path.Combine(destination, Path.GetFileName(outputFileName)), ".pbp"),
 						GameTitle = Path.GetFileName(gameTitle),
 					};
-					PbpManager.ToPbp(configuration, this, true);
+					pbpManager.ToPbp(configuration, this, true);
 
 					PrintLn(ConsoleColor.Green, "\r\n{0} file remaining!", sources.Count);
 				}
